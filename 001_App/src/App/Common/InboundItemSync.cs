@@ -1,0 +1,186 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
+using Elnolix.PostboxServer;
+using Elnolix.PostboxServer.Extensions;
+using Elnolix.PostboxServer.Models;
+using System.Net;
+
+namespace App.Common
+{
+	public class InboundItemSync(ILogger<Worker> logger, IOptions<ElnolixAPISettings> apiSettings, IOptions<ReceiveSettings> receiveSettings) : IAsyncCondition
+	{
+		private readonly ILogger<Worker> _logger = logger;
+		private readonly ElnolixAPISettings _apiSettings = apiSettings.Value;
+		private readonly IOptions<ReceiveSettings> _receiveSettings = receiveSettings;
+
+		public async Task<bool> IsCompleteAsync()
+		{
+			if (_receiveSettings == null || !Directory.Exists(_receiveSettings.Value.IncomingFolder))
+			{
+				_logger.LogDebug("Several settings are missing. Receive end may not have been configured yet.");
+				return false;
+			}
+			_logger.LogDebug("Postboxserver starting to run..");
+			var currentStamp = GetLastCheckStamp();
+			var stamp1 = currentStamp.AddSeconds(1).ToString("o");
+			var stamp2 = DateTime.UtcNow.AddSeconds(1).ToString("o");
+			try
+			{
+				ApiResponseBase<InboundItemsResult> dataMain;
+				using (var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey))
+				using (var resMain = await _httpClient.GetAsync($"inbound/getitems?ModifiedDateLower={stamp1}&ModifiedDateUpper={stamp2}"))
+				{
+					resMain.ThrowIfUnauthorized();
+					var resContentMain = await resMain.Content.ReadAsStringAsync();
+					dataMain = JsonConvert.DeserializeObject<ApiResponseBase<InboundItemsResult>>(resContentMain)!;
+				}
+				if (dataMain != null && dataMain.Data != null && dataMain.Data!.Items.Count > 0)
+				{
+					await DownloadDocuments(dataMain.Data.Items[0]);
+				}
+			}
+			catch (Exception ex)
+			{
+				_logger.LogCritical("Loop interrupted by error: " + ex.Message);
+				await Task.Delay(60000);
+			}
+			return true;
+		}
+
+		private async Task DownloadDocuments(GetInboundItemsOutputModel data)
+		{
+			var docs = new List<InboundPostItemOutputModel>();
+			DateTime? lastCreatedDate = null;
+			if (data.InboundPostItems != null && data.InboundPostItems.Any()) docs.AddRange(data.InboundPostItems);
+			if (data.InboundPostItemShares != null && data.InboundPostItemShares.Any()) docs.AddRange(data.InboundPostItemShares.Select(s => s.InboundPostItem));
+
+			if (!docs.Any())
+			{
+				_logger.LogDebug(" No data");
+			}
+			else
+			{
+				_logger.LogInformation($"start downloading {docs.Count} items.");
+
+				var locations = await GetLocations();
+				foreach (var item in docs)
+				{
+					_logger.LogInformation("Download item " + item.UniqueNumberReference);
+					string destinationFolder = GetLocationOutputFolder(_receiveSettings.Value.IncomingFolder, locations, item.OrganizationLocationId);
+					var pdfPath = destinationFolder + Path.DirectorySeparatorChar + item.UniqueNumberReference + ".pdf";
+					if (!lastCreatedDate.HasValue || item.CreatedDate > lastCreatedDate.Value)
+					{
+						lastCreatedDate = item.CreatedDate;
+					}
+					if (!File.Exists(pdfPath))
+					{
+						try
+						{
+							using var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
+							var url = $"v1/inbound/downloaditem/{item.UniqueNumberReference}";
+							using var resP = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+							resP.ThrowIfUnauthorized();
+							if (!resP.IsSuccessStatusCode)
+							{
+								var errorText = resP.StatusCode == HttpStatusCode.BadRequest ? await resP.Content.ReadAsStringAsync() : resP.ReasonPhrase;
+								_logger.LogError($" Item {item.UniqueNumberReference} cannot be downloaded from API: {errorText}");
+							}
+							else
+							{
+								_logger.LogInformation($" Item {item.UniqueNumberReference} downloaded from API.");
+								using (var pdfStream = await resP.Content.ReadAsStreamAsync())
+								using (var outputFileStream = File.Open(pdfPath, FileMode.Create))
+									await pdfStream.CopyToAsync(outputFileStream);
+							}
+						}
+						catch (UnauthorizedAccessException)
+						{
+							throw;
+						}
+						catch (Exception ex)
+						{
+							_logger.LogError(ex, $"Failed to download item {item.UniqueNumberReference} from API, will save a copy in errors folder.");
+							StorageHelpers.TryDeleteFile(pdfPath);
+						}
+					}
+				}
+				// Save in file
+				if (lastCreatedDate.HasValue)
+				{
+					SaveLastCheckStamp(lastCreatedDate.Value);
+				}
+			}
+		}
+
+		private string GetLocationOutputFolder(string defaultDestinationFolder, IEnumerable<OrganizationLocation> locations, int? OrganizationLocationId)
+		{
+			string destinationFolder = defaultDestinationFolder;
+			if (locations.Count() > 1 && OrganizationLocationId.HasValue)
+			{
+				var location = locations.FirstOrDefault(f => f.Id == OrganizationLocationId.Value);
+				if (location != null)
+				{
+					string locationName = location.Name;
+					Path.GetInvalidFileNameChars().ToList().ForEach(c => locationName = locationName.Replace(c, '_'));
+					destinationFolder = $"{defaultDestinationFolder}{Path.DirectorySeparatorChar}{location.LocationCode}_{locationName}";
+					if (!Directory.Exists(destinationFolder))
+					{
+						try
+						{
+							Directory.CreateDirectory(destinationFolder);
+						}
+						catch (Exception ex)
+						{
+							_logger.LogError("Failed to create destination subdirectory, document will be saved in Incoming folder or errors if it cannot be there either. " + destinationFolder, ex);
+							destinationFolder = defaultDestinationFolder;
+						}
+					}
+				}
+			}
+			return destinationFolder;
+		}
+
+		private void SaveLastCheckStamp(DateTime lastCheckStamp)
+		{
+			var file = _receiveSettings.Value.IncomingFolder + @"\lastcheck.json";
+			if (!File.Exists(file) || !StorageHelpers.IsFileLocked(new FileInfo(file)))
+			{
+				File.WriteAllText(file, JsonConvert.SerializeObject(lastCheckStamp));
+			}
+		}
+
+		private DateTime GetLastCheckStamp()
+		{
+			var defaultDate = DateTime.UtcNow.AddDays(-1);
+			var file = _receiveSettings.Value.IncomingFolder + @"\lastcheck.json";
+			if (File.Exists(file))
+			{
+				var result = JsonConvert.DeserializeObject<DateTime>(File.ReadAllText(file));
+				return result < DateTime.UtcNow.AddDays(-7) ? defaultDate : result;
+			}
+			return defaultDate;
+		}
+
+		private async Task<IEnumerable<OrganizationLocation>> GetLocations()
+		{
+			_logger.LogInformation("Loading organization locations.");
+			using var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
+			using var res = await _httpClient.GetAsync("v1/environment/getlocations");
+			res.ThrowIfUnauthorized();
+			if (res.StatusCode != HttpStatusCode.OK)
+			{
+				_logger.LogInformation("Could not get lcoations.", new object[] { });
+				return new List<OrganizationLocation>();
+			}
+			var resContent = await res.Content.ReadAsStringAsync();
+			var resContentAsObject = JsonConvert.DeserializeObject<ApiResponseBase<IEnumerable<OrganizationLocation>>>(resContent);
+			if (resContentAsObject.StatusCode != 200)
+			{
+				return new List<OrganizationLocation>();
+			}
+			return resContentAsObject.Data;
+		}
+	}
+}
