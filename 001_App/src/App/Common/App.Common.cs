@@ -9,12 +9,12 @@ namespace App.Common
     }
 
     /// <summary>
-    /// IsReadyAsync and IsReady expose the same readiness check for async and blocking callers.
+    /// IsWithinRunWindow tells whether the run may start now; IsReadyAsync runs it.
     /// </summary>
     public interface IStateChecker
     {
         System.Threading.Tasks.Task<bool> IsReadyAsync();
-        bool IsReady();
+        bool IsWithinRunWindow();
     }
 
     public interface IAsyncInitializer {

@@ -12,9 +12,9 @@ internal class CooldownGate
 
     public int Version => CurrentVersion;
 
-    public int Count => _postBoxInterval;
+    public int Count() => _postBoxInterval;
 
-    public DateTime? LastStamp => _postBoxPingTime;
+    public DateTime? LastStamp() => _postBoxPingTime;
 
     public TimeSpan Interval => _PostboxRestartInterval;
 
