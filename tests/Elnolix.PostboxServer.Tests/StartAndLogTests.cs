@@ -7,7 +7,8 @@ using Microsoft.Extensions.Logging;
 namespace Elnolix.PostboxServer.Tests;
 
 /// <summary>
-/// Jobs 1 to 3: the key gate, the file log and the log cleanup, through the host that Main builds.
+/// Jobs 1 to 3 (the key gate, the file log, the log cleanup) and the daily download's run window,
+/// through the host that Main builds.
 /// </summary>
 public class StartAndLogTests : IDisposable
 {
@@ -65,5 +66,20 @@ public class StartAndLogTests : IDisposable
 
         Assert.False(File.Exists(oldFile));
         Assert.True(File.Exists(newFile));
+    }
+
+    [Fact]
+    public void TheDailyDownloadRunsOnlyInTheTwoMinutesFromDownloadTime()
+    {
+        bool IsWithinRunWindow(TimeSpan fromNow)
+        {
+            string downloadTime = DateTime.Now.Add(fromNow).ToString("HH:mm:ss");
+            using IHost host = Program.CreateHostBuilder([$"--Logging:LogFilePath={LogFilePath}", $"--DownloadSettings:DownloadTime={downloadTime}"]).Build();
+            return host.Services.GetRequiredService<IStateChecker>().IsWithinRunWindow();
+        }
+
+        Assert.True(IsWithinRunWindow(TimeSpan.FromMinutes(-1)));
+        Assert.False(IsWithinRunWindow(TimeSpan.FromMinutes(-3)));
+        Assert.False(IsWithinRunWindow(TimeSpan.FromMinutes(1)));
     }
 }

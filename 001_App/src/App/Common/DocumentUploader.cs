@@ -59,11 +59,11 @@ namespace App.Common
         public async Task<bool> CheckPairAsync(string directory, string uploadKey, CancellationToken cancellationToken)
         {
             var directoryInfo = new DirectoryInfo(directory);
-            // Keeps only files whose lower-cased extension, without the leading dot, is listed in
+            // Keeps only files whose lower-cased extension, with its leading dot, is listed in
             // ExtensionFilters.IgnoredNames. The query is lazy, so every Any, Count and
             // FirstOrDefault below reads the folder again. Files already moved to in-progress
             // therefore drop out on their own.
-            var files = directoryInfo.EnumerateFiles().Where(file => ExtensionFilters.IgnoredNames.Contains(file.Extension.ToLower().TrimStart('.')));
+            var files = directoryInfo.EnumerateFiles().Where(file => ExtensionFilters.IgnoredNames.Contains(file.Extension.ToLower()));
 
             //Exit if the folder is empty
             if (!files.Any()) return true;

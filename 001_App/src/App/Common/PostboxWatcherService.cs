@@ -53,9 +53,8 @@ namespace App.Common
         {
             static bool HasAllowedExtension(string filePath)
             {
-                // Lower-cases and strips the dot so the set lookup matches regardless of case or
-                // leading dot.
-                var extension = Path.GetExtension(filePath).ToLower().Trim('.');
+                // The extension keeps its leading dot, as the entries of the set do.
+                var extension = Path.GetExtension(filePath).ToLower();
                 return IgnoredNames.Contains(extension);
             }
             var files = Directory.EnumerateFiles(folderPath, StringTable.GetString164()).Where(HasAllowedExtension);
