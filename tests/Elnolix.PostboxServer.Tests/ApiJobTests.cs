@@ -16,10 +16,17 @@ public class ApiJobTests : IAsyncLifetime
     private readonly string _folder = Directory.CreateTempSubdirectory("postbox-api-").FullName;
     private WebApplication _api = null!;
     private IHost _service = null!;
+    /// <summary>Request paths that the API answers once with HTTP 500.</summary>
+    private readonly HashSet<string> _failingOnce = [];
 
     public async Task InitializeAsync()
     {
         _api = ElnolixApiStub.Build(["--urls", "http://127.0.0.1:0", "--ApiKey", ApiKey, "--DataFolder", Folder("api")]);
+        _api.Use(async (context, next) =>
+        {
+            if (_failingOnce.Remove(context.Request.Path)) context.Response.StatusCode = 500;
+            else await next(context);
+        });
         await _api.StartAsync();
         _service = BuildService(ApiKey, "log.txt");
     }
@@ -93,6 +100,21 @@ public class ApiJobTests : IAsyncLifetime
         await receive.IsCompleteAsync();
 
         Assert.Equal(["R3.pdf"], NamesIn(headOffice));
+    }
+
+    [Fact]
+    public async Task ReceiveAsksAgainForAnItemWhoseDownloadFailed()
+    {
+        WriteFile(Path.Combine(_folder, "api", "inbound", "R1.pdf"), "item 1", DateTime.UtcNow.AddHours(-2));
+        WriteFile(Path.Combine(_folder, "api", "inbound", "R2.pdf"), "item 2", DateTime.UtcNow.AddHours(-1));
+        _failingOnce.Add("/v1/inbound/downloaditem/R1");
+        IAsyncCondition receive = _service.Services.GetRequiredService<IAsyncCondition>();
+
+        await receive.IsCompleteAsync();
+        Assert.Equal(["R2.pdf"], NamesIn(Folder("receive")));
+
+        await receive.IsCompleteAsync();
+        Assert.Equal(["R1.pdf", "R2.pdf"], NamesIn(Folder("receive")));
     }
 
     [Fact]

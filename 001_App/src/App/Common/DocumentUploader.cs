@@ -18,17 +18,17 @@ namespace App.Common
         private const string BACKOFF_STRATEGY_HTTP_STATUS_CODES = "5";
         /// <summary>
         /// Static, so one connection probe result is shared by every uploader in the process. Null
-        /// means not probed yet.
+        /// means not probed yet, or that the probe could not reach the API.
         /// </summary>
         private static bool? _isConnectionSuccessful = null;
         private bool IsConnectionSuccessful
         {
             get
             {
-                // Probed lazily on first use, then cached for the life of the process. A failed
-                // probe is cached too and is never retried.
+                // Probed lazily on first use, then cached for the life of the process. A probe
+                // that could not reach the API is not cached and is tried again on the next use.
                 _isConnectionSuccessful ??= CheckConnection();
-                return _isConnectionSuccessful.Value;
+                return _isConnectionSuccessful ?? false;
             }
         }
 
@@ -38,21 +38,21 @@ namespace App.Common
             _settings = settings.Value;
         }
 
-        private bool CheckConnection()
+        private bool? CheckConnection()
         {
             using var baseHttpClient = StorageHelpers.CreateHttpClient(_settings.ApiUri, _settings.ApiKey);
             try
             {
                 // Probes the status route with a fixed id. Only a 404 counts as failure, so any
-                // other status, including errors, counts as connected. Exceptions also count as
-                // failure.
+                // other status, including errors, counts as connected. An exception leaves the
+                // result unknown (null).
                 HttpResponseMessage validConnectionResponse = baseHttpClient.GetAsync($"{StringTable.GetString33()}/{12345}").ConfigureAwait(false).GetAwaiter().GetResult();
                 if (validConnectionResponse.StatusCode == HttpStatusCode.NotFound) return false; //404 can only occur if this is an invalid route i.e. an old version
                 return true;
             }
             catch
             {
-                return false;
+                return null;
             }
         }
 
@@ -60,10 +60,10 @@ namespace App.Common
         {
             var directoryInfo = new DirectoryInfo(directory);
             // Keeps only files whose lower-cased extension, with its leading dot, is listed in
-            // ExtensionFilters.IgnoredNames. The query is lazy, so every Any, Count and
+            // ExtensionFilters.AllowedExtensions. The query is lazy, so every Any, Count and
             // FirstOrDefault below reads the folder again. Files already moved to in-progress
             // therefore drop out on their own.
-            var files = directoryInfo.EnumerateFiles().Where(file => ExtensionFilters.IgnoredNames.Contains(file.Extension.ToLower()));
+            var files = directoryInfo.EnumerateFiles().Where(file => ExtensionFilters.AllowedExtensions.Contains(file.Extension.ToLower()));
 
             //Exit if the folder is empty
             if (!files.Any()) return true;
@@ -342,7 +342,7 @@ namespace App.Common
                         if (sendDocumentUploadStatusResponseData?.StatusCode == 401 || sendDocumentUploadStatusResponseData?.StatusCode == 403)
                         {
                             _logger.LogError($"Polling document upload status {attempt} was unauthorized due to failed {response.StatusCode} response {sendDocumentPollResponse}. Unable to process document upload - skipping");
-                            return new ApiResponseModel(response.StatusCode, "Unable to process document upload - skipping: " + String.Join(StringTable.GetString72(), sendDocumentUploadStatusResponseData?.Messages), false);
+                            return new ApiResponseModel(response.StatusCode, "Unable to process document upload - skipping: " + String.Join(StringTable.GetString72(), sendDocumentUploadStatusResponseData?.Messages ?? []), false);
                         }
                         else
                         {

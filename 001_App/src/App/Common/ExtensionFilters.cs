@@ -8,7 +8,7 @@ namespace App.Common
         /// <summary>
         /// The set compares ignoring case, so ".PDF" and ".pdf" match the same entry.
         /// </summary>
-        public static readonly HashSet<string> IgnoredNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        public static readonly HashSet<string> AllowedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         ".pdf",
         ".htm",

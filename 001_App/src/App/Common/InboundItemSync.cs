@@ -65,6 +65,7 @@ namespace App.Common
 				_logger.LogInformation($"start downloading {docs.Count} items.");
 
 				var locations = await GetLocations();
+				var downloadFailed = false;
 				foreach (var item in docs)
 				{
 					_logger.LogInformation("Download item " + item.UniqueNumberReference);
@@ -86,6 +87,7 @@ namespace App.Common
 							{
 								var errorText = resP.StatusCode == HttpStatusCode.BadRequest ? await resP.Content.ReadAsStringAsync() : resP.ReasonPhrase;
 								_logger.LogError($" Item {item.UniqueNumberReference} cannot be downloaded from API: {errorText}");
+								downloadFailed = true;
 							}
 							else
 							{
@@ -103,11 +105,12 @@ namespace App.Common
 						{
 							_logger.LogError(ex, $"Failed to download item {item.UniqueNumberReference} from API, will save a copy in errors folder.");
 							StorageHelpers.TryDeleteFile(pdfPath);
+							downloadFailed = true;
 						}
 					}
 				}
-				// Save in file
-				if (lastCreatedDate.HasValue)
+				// Save in file; after a failed download the stamp is kept, so the next check asks for the item again
+				if (lastCreatedDate.HasValue && !downloadFailed)
 				{
 					SaveLastCheckStamp(lastCreatedDate.Value);
 				}
@@ -133,7 +136,7 @@ namespace App.Common
 						}
 						catch (Exception ex)
 						{
-							_logger.LogError("Failed to create destination subdirectory, document will be saved in Incoming folder or errors if it cannot be there either. " + destinationFolder, ex);
+							_logger.LogError(ex, "Failed to create destination subdirectory, document will be saved in Incoming folder or errors if it cannot be there either. " + destinationFolder);
 							destinationFolder = defaultDestinationFolder;
 						}
 					}

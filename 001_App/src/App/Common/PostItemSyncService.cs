@@ -138,7 +138,7 @@ public class PostItemSyncService : IStateChecker
         }
         catch (Exception ex)
         {
-            _logger.LogCritical($"Error occurred while processing queued items", ex);
+            _logger.LogCritical(ex, $"Error occurred while processing queued items");
             // The minute's pause after a failure keeps a caller that retries straight away from
             // hammering the API.
             await Task.Delay(60 * 1000);
@@ -171,7 +171,7 @@ public class PostItemSyncService : IStateChecker
         }
         catch (Exception ex)
         {
-            _logger.LogCritical($"Error occurred while processing queued items", ex);
+            _logger.LogCritical(ex, $"Error occurred while processing queued items");
             await Task.Delay(60 * 1000);
         }
 

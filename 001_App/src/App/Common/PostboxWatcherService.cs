@@ -55,7 +55,7 @@ namespace App.Common
             {
                 // The extension keeps its leading dot, as the entries of the set do.
                 var extension = Path.GetExtension(filePath).ToLower();
-                return IgnoredNames.Contains(extension);
+                return AllowedExtensions.Contains(extension);
             }
             var files = Directory.EnumerateFiles(folderPath, StringTable.GetString164()).Where(HasAllowedExtension);
             // Any() stops at the first match, so a folder with many files is not fully listed.

@@ -94,7 +94,7 @@ namespace Elnolix.PostboxServer
         private void ExecuteDownloadTaskAsync(CancellationToken stoppingToken)
         {
             // StartNew with an async lambda returns the outer task, which finishes at the first
-            // await; the loop's exceptions are then never observed.
+            // await; a failed download is therefore caught and logged in the loop, which goes on.
             _ = Task.Factory.StartNew(async () =>
             {
                 // Starts at today's date, so the first download can happen on the first day once
@@ -109,9 +109,16 @@ namespace Elnolix.PostboxServer
                         // or runs long is still tried only once per UTC day.
                         _nextDownloadRun = DateTime.UtcNow.AddDays(1).Date;
                         _logger.LogInformation("Starting download process");
-                        await _downloadProcessor
-                            .IsReadyAsync()
-                            .ConfigureAwait(continueOnCapturedContext: false);
+                        try
+                        {
+                            await _downloadProcessor
+                                .IsReadyAsync()
+                                .ConfigureAwait(continueOnCapturedContext: false);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, "Download process failed");
+                        }
                     }
                     await Task.Delay(10000, stoppingToken);
                 }
