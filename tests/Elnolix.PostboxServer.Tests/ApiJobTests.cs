@@ -68,7 +68,7 @@ public class ApiJobTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(send, "empty.pdf"), "");
         File.WriteAllText(Path.Combine(send, "c.docx"), "document c");
 
-        await _service.Services.GetRequiredService<IAsyncInitializer>().InitializeAsync(CancellationToken.None);
+        await _service.Services.GetRequiredService<IPostboxWatcherService>().ProcessFoldersAsync(CancellationToken.None);
 
         Assert.Equal(["c.docx"], NamesIn(send));
         Assert.Collection(NamesIn(Path.Combine(send, "inprogress", "output")),
@@ -86,10 +86,10 @@ public class ApiJobTests : IAsyncLifetime
             """[{ "Id": 1, "Name": "Head/Office", "LocationCode": 10 }, { "Id": 2, "Name": "Depot", "LocationCode": 20 }]""");
         WriteFile(Path.Combine(_folder, "api", "inbound", "1", "R1.pdf"), "item 1", DateTime.UtcNow.AddHours(-2));
         WriteFile(Path.Combine(_folder, "api", "inbound", "2", "R2.pdf"), "item 2", DateTime.UtcNow.AddHours(-1));
-        IAsyncCondition receive = _service.Services.GetRequiredService<IAsyncCondition>();
+        IInboundItemSync receive = _service.Services.GetRequiredService<IInboundItemSync>();
         string headOffice = Path.Combine(Folder("receive"), "10_Head_Office");
 
-        await receive.IsCompleteAsync();
+        await receive.ReceiveAsync();
 
         Assert.Equal("item 1", File.ReadAllText(Path.Combine(headOffice, "R1.pdf")));
         Assert.Equal("item 2", File.ReadAllText(Path.Combine(Folder("receive"), "20_Depot", "R2.pdf")));
@@ -97,7 +97,7 @@ public class ApiJobTests : IAsyncLifetime
         // The next pass asks only for what came after R2: R1 is not fetched again, R3 is.
         File.Delete(Path.Combine(headOffice, "R1.pdf"));
         WriteFile(Path.Combine(_folder, "api", "inbound", "1", "R3.pdf"), "item 3", DateTime.UtcNow);
-        await receive.IsCompleteAsync();
+        await receive.ReceiveAsync();
 
         Assert.Equal(["R3.pdf"], NamesIn(headOffice));
     }
@@ -108,12 +108,12 @@ public class ApiJobTests : IAsyncLifetime
         WriteFile(Path.Combine(_folder, "api", "inbound", "R1.pdf"), "item 1", DateTime.UtcNow.AddHours(-2));
         WriteFile(Path.Combine(_folder, "api", "inbound", "R2.pdf"), "item 2", DateTime.UtcNow.AddHours(-1));
         _failingOnce.Add("/v1/inbound/downloaditem/R1");
-        IAsyncCondition receive = _service.Services.GetRequiredService<IAsyncCondition>();
+        IInboundItemSync receive = _service.Services.GetRequiredService<IInboundItemSync>();
 
-        await receive.IsCompleteAsync();
+        await receive.ReceiveAsync();
         Assert.Equal(["R2.pdf"], NamesIn(Folder("receive")));
 
-        await receive.IsCompleteAsync();
+        await receive.ReceiveAsync();
         Assert.Equal(["R1.pdf", "R2.pdf"], NamesIn(Folder("receive")));
     }
 
@@ -125,7 +125,7 @@ public class ApiJobTests : IAsyncLifetime
         WriteFile(Path.Combine(_folder, "api", "sent", "00000000-0000-0000-0000-00000000000b", "b.pdf"), "upload b", yesterday);
         WriteFile(Path.Combine(_folder, "api", "sent", "00000000-0000-0000-0000-00000000000c", "c.pdf"), "upload c", DateTime.UtcNow);
 
-        await _service.Services.GetRequiredService<IStateChecker>().IsReadyAsync();
+        await _service.Services.GetRequiredService<IPostItemSyncService>().DownloadAsync();
 
         string download = Folder("download");
         Assert.Equal(["00000000-0000-0000-0000-00000000000a-a.correio", "00000000-0000-0000-0000-00000000000b-b.correio"], NamesIn(download));
@@ -137,7 +137,7 @@ public class ApiJobTests : IAsyncLifetime
     {
         using IHost service = BuildService(new string('x', 128), "refused.txt");
 
-        _ = service.Services.GetRequiredService<IAsyncCondition>().IsCompleteAsync();
+        _ = service.Services.GetRequiredService<IInboundItemSync>().ReceiveAsync();
 
         string log = string.Empty;
         for (int i = 0; i < 100 && !log.Contains("Invalid API key"); i++)

@@ -75,7 +75,7 @@ public class StartAndLogTests : IDisposable
         {
             string downloadTime = DateTime.Now.Add(fromNow).ToString("HH:mm:ss");
             using IHost host = Program.CreateHostBuilder([$"--Logging:LogFilePath={LogFilePath}", $"--DownloadSettings:DownloadTime={downloadTime}"]).Build();
-            return host.Services.GetRequiredService<IStateChecker>().IsWithinRunWindow();
+            return host.Services.GetRequiredService<IPostItemSyncService>().IsWithinRunWindow();
         }
 
         Assert.True(IsWithinRunWindow(TimeSpan.FromMinutes(-1)));

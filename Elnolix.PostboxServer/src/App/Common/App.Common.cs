@@ -1,31 +1,31 @@
 namespace App.Common
 {
-    public interface IPairVerifier {
-        System.Threading.Tasks.Task<bool> CheckPairAsync(string first, string second, System.Threading.CancellationToken cancellationToken);
+    public interface IDocumentUploader {
+        Task<bool> UploadDirectoryAsync(string directory, string postboxId, CancellationToken cancellationToken);
     }
 
-    public interface IShutdownHandler {
-        void Shutdown(System.Threading.CancellationToken cancellationToken);
+    public interface ILogCleanerService {
+        void Start(CancellationToken cancellationToken);
     }
 
     /// <summary>
-    /// IsWithinRunWindow tells whether the run may start now; IsReadyAsync runs it.
+    /// IsWithinRunWindow tells whether the download may start now; DownloadAsync runs it.
     /// </summary>
-    public interface IStateChecker
+    public interface IPostItemSyncService
     {
-        System.Threading.Tasks.Task<bool> IsReadyAsync();
+        Task<bool> DownloadAsync();
         bool IsWithinRunWindow();
     }
 
-    public interface IAsyncInitializer {
-        System.Threading.Tasks.Task InitializeAsync(System.Threading.CancellationToken cancellationToken);
+    public interface IPostboxWatcherService {
+        Task ProcessFoldersAsync(CancellationToken cancellationToken);
     }
 
     /// <summary>
-    /// Reports completion without a cancellation token, so callers cannot cancel a pending check.
+    /// Takes no cancellation token, so callers cannot cancel a pending receive pass.
     /// </summary>
-    public interface IAsyncCondition
+    public interface IInboundItemSync
     {
-        System.Threading.Tasks.Task<bool> IsCompleteAsync();
+        Task<bool> ReceiveAsync();
     }
 }

@@ -10,7 +10,7 @@ using Elnolix.PostboxServer.Models;
 
 namespace App.Common
 {
-    public class DocumentUploader : IPairVerifier
+    public class DocumentUploader : IDocumentUploader
     {
         private readonly ILogger<Worker> _logger;
         private readonly ElnolixAPISettings _settings;
@@ -56,7 +56,7 @@ namespace App.Common
             }
         }
 
-        public async Task<bool> CheckPairAsync(string directory, string uploadKey, CancellationToken cancellationToken)
+        public async Task<bool> UploadDirectoryAsync(string directory, string postboxId, CancellationToken cancellationToken)
         {
             var directoryInfo = new DirectoryInfo(directory);
             // Keeps only files whose lower-cased extension, with its leading dot, is listed in
@@ -124,7 +124,7 @@ namespace App.Common
                             // The worker moves the file out of the folder asynchronously. The
                             // half-second pause gives it time to do so before FirstOrDefault runs
                             // again. Without it, the same file could be handed to a second worker.
-                            workerTasks.Add(TryProcessDocumentUpload(file.FullName, uploadKey));
+                            workerTasks.Add(TryProcessDocumentUpload(file.FullName, postboxId));
                             await Task.Delay(500);
                         }
                         else
@@ -210,7 +210,7 @@ namespace App.Common
             return _uploadLimitGate.Count();
         }
 
-        private async Task TryProcessDocumentUpload(string filePath, string uploadKey)
+        private async Task TryProcessDocumentUpload(string filePath, string postboxId)
         {
             // Checked again because the file may have been reopened between being picked and the
             // worker starting. A locked file is left in place for a later pass.
@@ -218,7 +218,7 @@ namespace App.Common
 
             try
             {
-                await ProcessDocumentUpload(filePath, uploadKey);
+                await ProcessDocumentUpload(filePath, postboxId);
             }
             catch (Exception ex)
             {
@@ -231,7 +231,7 @@ namespace App.Common
         /// Uploads a file to Elnolix Enterprise, moves it to output
         /// on success, raises an exception on failure
         /// </summary>
-        private async Task ProcessDocumentUpload(string filePath, string uploadKey)
+        private async Task ProcessDocumentUpload(string filePath, string postboxId)
         {
             //Move the file to in-progress
             var newFilePath = MoveToInProgress(filePath);
@@ -242,7 +242,7 @@ namespace App.Common
             try
             {
                 //Call Send Document endpoint
-                sendDocumentResponseData = await UploadDocument(uploadKey, newFilePath, baseHttpClient);
+                sendDocumentResponseData = await UploadDocument(postboxId, newFilePath, baseHttpClient);
             }
             catch (Exception ex)
             {
@@ -271,14 +271,14 @@ namespace App.Common
             }
         }
 
-        private async Task<ApiResponseModel> UploadDocument(string uploadKey, string filePath, HttpClient baseHttpClient)
+        private async Task<ApiResponseModel> UploadDocument(string postboxId, string filePath, HttpClient baseHttpClient)
         {
             var fileName = Path.GetFileName(filePath);
-            _logger.LogInformation($"Sending document with file: {filePath} and classificationName: {uploadKey}");
+            _logger.LogInformation($"Sending document with file: {filePath} and classificationName: {postboxId}");
 
             try
             {
-                var sendDocumentResponseData = await SendDocument(uploadKey, filePath, fileName, baseHttpClient);
+                var sendDocumentResponseData = await SendDocument(postboxId, filePath, fileName, baseHttpClient);
 
                 // Without a confirmed connection, the send result is returned as is and no status
                 // polling takes place.
@@ -388,7 +388,7 @@ namespace App.Common
             return new ApiResponseModel(HttpStatusCode.Ambiguous, message, false, attempt);
         }
 
-        private async Task<ApiResponseModel> SendDocument(string documentTitle, string filePath, string fileName, HttpClient baseHttpClient)
+        private async Task<ApiResponseModel> SendDocument(string postboxId, string filePath, string fileName, HttpClient baseHttpClient)
         {
             try
             {
@@ -396,7 +396,7 @@ namespace App.Common
                 using var content = new MultipartFormDataContent("Upload----" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
 
                 // Classification name
-                content.Add(new StringContent(documentTitle, Encoding.UTF8), StringTable.GetString140());
+                content.Add(new StringContent(postboxId, Encoding.UTF8), StringTable.GetString140());
                 content.Add(new StringContent(StringTable.GetString141(), Encoding.UTF8), StringTable.GetString142());
 
                 // Attach file content

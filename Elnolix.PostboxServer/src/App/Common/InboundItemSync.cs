@@ -9,13 +9,13 @@ using System.Net;
 
 namespace App.Common
 {
-	public class InboundItemSync(ILogger<Worker> logger, IOptions<ElnolixAPISettings> apiSettings, IOptions<ReceiveSettings> receiveSettings) : IAsyncCondition
+	public class InboundItemSync(ILogger<Worker> logger, IOptions<ElnolixAPISettings> apiSettings, IOptions<ReceiveSettings> receiveSettings) : IInboundItemSync
 	{
 		private readonly ILogger<Worker> _logger = logger;
 		private readonly ElnolixAPISettings _apiSettings = apiSettings.Value;
 		private readonly IOptions<ReceiveSettings> _receiveSettings = receiveSettings;
 
-		public async Task<bool> IsCompleteAsync()
+		public async Task<bool> ReceiveAsync()
 		{
 			if (_receiveSettings == null || !Directory.Exists(_receiveSettings.Value.IncomingFolder))
 			{

@@ -10,7 +10,7 @@ namespace App.Common;
 /// Deletes files in the log folder whose creation time is older than the retention period, checked
 /// once per UTC day on a background task.
 /// </summary>
-internal class LogCleanerService : IShutdownHandler
+internal class LogCleanerService : ILogCleanerService
 {
     private DateOnly _lastCleanupDate;
     private readonly ILogger<LogCleanerService> _logger;
@@ -24,7 +24,7 @@ internal class LogCleanerService : IShutdownHandler
         _lastCleanupDate = DateOnly.FromDateTime(DateTime.UtcNow.AddDays(-1)); // Force cleanup on startup
     }
 
-    public void Shutdown(CancellationToken stoppingToken)
+    public void Start(CancellationToken stoppingToken)
     {
         // Fire-and-forget: the method returns at once and the loop keeps running until the token
         // is cancelled.

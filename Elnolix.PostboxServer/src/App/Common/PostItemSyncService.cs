@@ -6,7 +6,7 @@ using Elnolix.PostboxServer.Models;
 
 namespace App.Common;
 
-public class PostItemSyncService : IStateChecker
+public class PostItemSyncService : IPostItemSyncService
 {
     private readonly static Random rand = new();
     private readonly ILogger<PostItemSyncService> _logger;
@@ -48,7 +48,7 @@ public class PostItemSyncService : IStateChecker
           .IsBetween(_downloadTime, _downloadTime.AddMinutes(2));
     }
 
-    public async Task<bool> IsReadyAsync()
+    public async Task<bool> DownloadAsync()
     {
         try
         {
@@ -176,7 +176,7 @@ public class PostItemSyncService : IStateChecker
         }
 
         // Awaited outside the try, so a faulted download surfaces here and reaches the outer
-        // handler in IsReadyAsync.
+        // handler in DownloadAsync.
         await Task.WhenAll(sectionProcess);
 
         return true;

@@ -15,18 +15,18 @@ using static App.Common.ExtensionFilters;
 namespace App.Common
 {
     /// <summary>
-    /// Startup initializer: for each configured drop folder that holds files passing the extension
-    /// filter, resolves its box id from settings and asks the verifier to confirm the pairing.
+    /// One send pass: for each configured drop folder that holds files passing the extension filter,
+    /// resolves its box id from settings and has the uploader send the folder's files to that box.
     /// </summary>
     public class PostboxWatcherService(
         IHostApplicationLifetime lifetime,
         ILogger<Worker> logger,
         IOptions<MonitorSettings> settings,
-        IPairVerifier pairVerifier) : IAsyncInitializer
+        IDocumentUploader documentUploader) : IPostboxWatcherService
     {
         public readonly List<FileSystemWatcher> watchers = [];
 
-        public async Task InitializeAsync(CancellationToken cancellationToken)
+        public async Task ProcessFoldersAsync(CancellationToken cancellationToken)
         {
             logger.LogDebug(StringTable.GetString161());
             // With no Folders configured nothing is scanned; the service logs and returns instead
@@ -67,8 +67,8 @@ namespace App.Common
                 // configured FolderFullPath exactly or GetPostboxId throws.
                 var directory = Path.GetDirectoryName(targetPath);
                 var postboxId = GetPostboxId(directory);
-                var paired = await pairVerifier.CheckPairAsync(directory, postboxId, cancellationToken).ConfigureAwait(true);
-                if (paired) logger.LogInformation(StringTable.GetString167());
+                var uploaded = await documentUploader.UploadDirectoryAsync(directory, postboxId, cancellationToken).ConfigureAwait(true);
+                if (uploaded) logger.LogInformation(StringTable.GetString167());
             }
         }
 

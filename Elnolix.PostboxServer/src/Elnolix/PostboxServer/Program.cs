@@ -72,11 +72,11 @@ namespace Elnolix.PostboxServer
                     // Transient registrations: each resolution builds a new instance, so the
                     // worker's copies live as long as the worker.
                     _ = services.AddTransient(options => { return new LogCleanerParams(logFilePath, logFilesRetentionPeriod); });
-                    _ = services.AddTransient<IAsyncInitializer, PostboxWatcherService>();
-                    _ = services.AddTransient<IPairVerifier, DocumentUploader>();
-                    _ = services.AddTransient<IAsyncCondition, InboundItemSync>();
-                    _ = services.AddTransient<IStateChecker, PostItemSyncService>();
-                    _ = services.AddTransient<IShutdownHandler, LogCleanerService>();
+                    _ = services.AddTransient<IPostboxWatcherService, PostboxWatcherService>();
+                    _ = services.AddTransient<IDocumentUploader, DocumentUploader>();
+                    _ = services.AddTransient<IInboundItemSync, InboundItemSync>();
+                    _ = services.AddTransient<IPostItemSyncService, PostItemSyncService>();
+                    _ = services.AddTransient<ILogCleanerService, LogCleanerService>();
                     _ = services.Configure<ReceiveSettings>(options => hostContext.Configuration.GetSection("ReceiveSettings").Bind(options));
                     _ = services.Configure<MonitorSettings>(options => hostContext.Configuration.GetSection("MonitorSettings").Bind(options));
                     _ = services.Configure<ElnolixAPISettings>(options => hostContext.Configuration.GetSection("ElnolixAPISettings").Bind(options));

@@ -13,15 +13,15 @@ namespace Elnolix.PostboxServer
     {
         private readonly IHostApplicationLifetime _hostApplicationLifetime;
         private readonly ILogger<Worker> _logger;
-        private readonly IAsyncInitializer _folderMonitor;
+        private readonly IPostboxWatcherService _folderMonitor;
         private readonly IOptions<ElnolixAPISettings> _elnolixAPISettings;
-        private readonly IAsyncCondition _receiveProcessor;
-        private readonly IStateChecker _downloadProcessor;
-        private readonly IShutdownHandler _logCleanerProcessor;
+        private readonly IInboundItemSync _receiveProcessor;
+        private readonly IPostItemSyncService _downloadProcessor;
+        private readonly ILogCleanerService _logCleanerProcessor;
         private DateTime? _lastSendRun;
         private DateTime? _lastReceiveRun;
 
-        public Worker(IHostApplicationLifetime hostApplicationLifetime, ILogger<Worker> logger, IAsyncInitializer folderMonitor, IOptions<ElnolixAPISettings> elnolixAPISettings, IAsyncCondition receiveProcessor, IStateChecker downloadProcessor, IShutdownHandler logCleanerProcessor)
+        public Worker(IHostApplicationLifetime hostApplicationLifetime, ILogger<Worker> logger, IPostboxWatcherService folderMonitor, IOptions<ElnolixAPISettings> elnolixAPISettings, IInboundItemSync receiveProcessor, IPostItemSyncService downloadProcessor, ILogCleanerService logCleanerProcessor)
         {
             _hostApplicationLifetime = hostApplicationLifetime;
             _logger = logger;
@@ -38,7 +38,7 @@ namespace Elnolix.PostboxServer
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            _logCleanerProcessor.Shutdown(stoppingToken);
+            _logCleanerProcessor.Start(stoppingToken);
             string? version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version!.ToString();
             _logger.LogInformation($"Elnolix.PostboxServer running at: Version {version} ​Copyright © Elnolix {DateTime.UtcNow.Year}");
             // Only a key of exactly 128 characters passes; an empty or wrongly sized key stops the
@@ -55,14 +55,14 @@ namespace Elnolix.PostboxServer
             if (!_lastSendRun.HasValue)
             {
                 await _folderMonitor
-                    .InitializeAsync(stoppingToken)
+                    .ProcessFoldersAsync(stoppingToken)
                     .ConfigureAwait(continueOnCapturedContext: true);
                 _lastSendRun = DateTime.UtcNow;
             }
             if (!_lastReceiveRun.HasValue)
             {
                 await _receiveProcessor
-                    .IsCompleteAsync()
+                    .ReceiveAsync()
                     .ConfigureAwait(continueOnCapturedContext: true);
                 _lastReceiveRun = DateTime.UtcNow;
             }
@@ -77,14 +77,14 @@ namespace Elnolix.PostboxServer
                 if (_lastSendRun!.Value.AddSeconds(5) < DateTime.UtcNow)
                 {
                     await _folderMonitor
-                        .InitializeAsync(stoppingToken)
+                        .ProcessFoldersAsync(stoppingToken)
                         .ConfigureAwait(continueOnCapturedContext: true);
                     _lastSendRun = DateTime.UtcNow;
                 }
                 if (_lastReceiveRun!.Value.AddSeconds(5) < DateTime.UtcNow)
                 {
                     await _receiveProcessor
-                        .IsCompleteAsync()
+                        .ReceiveAsync()
                         .ConfigureAwait(continueOnCapturedContext: true);
                     _lastReceiveRun = DateTime.UtcNow;
                 }
@@ -112,7 +112,7 @@ namespace Elnolix.PostboxServer
                         try
                         {
                             await _downloadProcessor
-                                .IsReadyAsync()
+                                .DownloadAsync()
                                 .ConfigureAwait(continueOnCapturedContext: false);
                         }
                         catch (Exception ex)
