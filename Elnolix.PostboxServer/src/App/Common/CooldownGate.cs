@@ -6,32 +6,32 @@ internal class CooldownGate
 {
     private const int CurrentVersion = 1;
 
-    private static readonly TimeSpan _PostboxRestartInterval = TimeSpan.FromMinutes(10);
-    private DateTime? _postBoxPingTime = null;
-    private int _postBoxInterval = 1;
+    private static readonly TimeSpan _interval = TimeSpan.FromMinutes(10);
+    private DateTime? _lastStamp = null;
+    private int _count = 1;
 
     public int Version => CurrentVersion;
 
-    public int Count() => _postBoxInterval;
+    public int Count() => _count;
 
-    public DateTime? LastStamp() => _postBoxPingTime;
+    public DateTime? LastStamp() => _lastStamp;
 
-    public TimeSpan Interval => _PostboxRestartInterval;
+    public TimeSpan Interval => _interval;
 
     public bool IsExpired()
     {
         // Never touched counts as expired, so the first check always passes.
-        return _postBoxPingTime == null || DateTime.UtcNow - _postBoxPingTime.Value >= _PostboxRestartInterval;
+        return _lastStamp == null || DateTime.UtcNow - _lastStamp.Value >= _interval;
     }
 
-    public void Touch(int postBoxInterval)
+    public void Touch(int count)
     {
         // Zero or negative values are ignored entirely, leaving both the count and the timestamp
         // unchanged.
-        if (postBoxInterval > 0)
+        if (count > 0)
         {
-            _postBoxInterval = postBoxInterval;
-            _postBoxPingTime = DateTime.UtcNow;
+            _count = count;
+            _lastStamp = DateTime.UtcNow;
         }
     }
 
@@ -40,9 +40,9 @@ internal class CooldownGate
     /// </summary>
     public TimeSpan? ElapsedSinceTouch()
     {
-        if (_postBoxPingTime == null)
+        if (_lastStamp == null)
             return null;
 
-        return DateTime.UtcNow - _postBoxPingTime.Value;
+        return DateTime.UtcNow - _lastStamp.Value;
     }
 }

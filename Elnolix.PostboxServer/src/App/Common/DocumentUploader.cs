@@ -15,7 +15,6 @@ namespace App.Common
         private readonly ILogger<Worker> _logger;
         private readonly ElnolixAPISettings _settings;
         private readonly CooldownGate _uploadLimitGate = new CooldownGate();
-        private const string BACKOFF_STRATEGY_HTTP_STATUS_CODES = "5";
         /// <summary>
         /// Static, so one connection probe result is shared by every uploader in the process. Null
         /// means not probed yet, or that the probe could not reach the API.
@@ -83,10 +82,10 @@ namespace App.Common
 
                     // The UTC hour parsed as an integer from 0 to 23, so the office-hours branch
                     // below applies only to hours 10 through 16 UTC.
-                    var decimalTime = int.Parse(DateTime.UtcNow.ToString("HH"));
+                    var hour = int.Parse(DateTime.UtcNow.ToString("HH"));
 
                     // If between 9am and 5pm
-                    if (decimalTime > 9 && decimalTime < 17)
+                    if (hour > 9 && hour < 17)
                     {
                         // During office hours the limit is cut to a third, rounded up. For
                         // example, 10 becomes 4, 2 becomes 1 and 0 stays 0.
@@ -260,8 +259,8 @@ namespace App.Common
             {
                 // MoveToOutput returns the new file name, not the full path. That name is what the
                 // log line reports.
-                var outputPath = MoveToOutput(newFilePath, sendDocumentResponseData.ResponseId);
-                _logger.LogInformation($"Successfully Uploaded {Path.GetFileName(filePath)} with documentUploadStatusId: {outputPath}.");
+                var outputFileName = MoveToOutput(newFilePath, sendDocumentResponseData.ResponseId);
+                _logger.LogInformation($"Successfully Uploaded {Path.GetFileName(filePath)} with documentUploadStatusId: {outputFileName}.");
             }
             else
             {
@@ -303,30 +302,27 @@ namespace App.Common
             }
         }
 
-        /// <summary>
-        /// attempt holds the submission id returned by SendDocument, not a try counter.
-        /// </summary>
-        private async Task<ApiResponseModel> PollSendDocumentUploadStatus(int attempt, HttpClient baseHttpClient)
+        private async Task<ApiResponseModel> PollSendDocumentUploadStatus(int documentSubmissionId, HttpClient baseHttpClient)
         {
             //Use exponential backoff strategy for slow processing files
-            int milisecondsDelay = 5000;
+            int millisecondsDelay = 5000;
             // Waits before each of five tries: 5000, 10000, 20000, 40000 and 80000 ms, about 155 s
             // in all. At this count the 600000 ms cap is never reached.
             for (int i = 1; i <= 5; i++)
             {
                 //Calculate the backoff strategy with a maximum delay of 10 minutes
-                var result = milisecondsDelay * (int)Math.Pow(2, i - 1);
+                var result = millisecondsDelay * (int)Math.Pow(2, i - 1);
                 var maximumDelay = 600000;
                 if (result > maximumDelay)
                 {
                     result = maximumDelay;
                 }
-                _logger.LogInformation($"Reattempting to poll document upload status in {result} milliseconds on try {i} of {5} in an attempt to find document upload status {attempt}");
+                _logger.LogInformation($"Reattempting to poll document upload status in {result} milliseconds on try {i} of {5} in an attempt to find document upload status {documentSubmissionId}");
                 await Task.Delay(result);
 
                 try
                 {
-                    var requestUrl = $"{StringTable.GetString33()}/{attempt}";
+                    var requestUrl = $"{StringTable.GetString33()}/{documentSubmissionId}";
 
                     _logger.LogInformation($"Attempting try {i} of {5}: GET {requestUrl}");
 
@@ -341,12 +337,12 @@ namespace App.Common
                         //Unauthorized, exit immediately
                         if (sendDocumentUploadStatusResponseData?.StatusCode == 401 || sendDocumentUploadStatusResponseData?.StatusCode == 403)
                         {
-                            _logger.LogError($"Polling document upload status {attempt} was unauthorized due to failed {response.StatusCode} response {sendDocumentPollResponse}. Unable to process document upload - skipping");
+                            _logger.LogError($"Polling document upload status {documentSubmissionId} was unauthorized due to failed {response.StatusCode} response {sendDocumentPollResponse}. Unable to process document upload - skipping");
                             return new ApiResponseModel(response.StatusCode, "Unable to process document upload - skipping: " + String.Join(StringTable.GetString72(), sendDocumentUploadStatusResponseData?.Messages ?? []), false);
                         }
                         else
                         {
-                            _logger.LogWarning($"Polling document upload status {attempt} failed due to failed {response.StatusCode}. Attempting again in try {i} of {5}");
+                            _logger.LogWarning($"Polling document upload status {documentSubmissionId} failed due to failed {response.StatusCode}. Attempting again in try {i} of {5}");
                             continue;
                         }
                     }
@@ -354,11 +350,11 @@ namespace App.Common
                     //Document processing is not complete yet
                     if (sendDocumentUploadStatusResponseData.Data.IsResultPending)
                     {
-                        _logger.LogInformation($"Polling document upload status for id: {attempt} has not completed.");
+                        _logger.LogInformation($"Polling document upload status for id: {documentSubmissionId} has not completed.");
                         continue;
                     }
 
-                    _logger.LogInformation($"Polling document upload status for id: {attempt} is complete with success: {sendDocumentUploadStatusResponseData.Data.Success} and error message: {sendDocumentUploadStatusResponseData.Data.ErrorMessage}");
+                    _logger.LogInformation($"Polling document upload status for id: {documentSubmissionId} is complete with success: {sendDocumentUploadStatusResponseData.Data.Success} and error message: {sendDocumentUploadStatusResponseData.Data.ErrorMessage}");
 
                     // When the server leaves Success null, an empty error message counts as
                     // success.
@@ -368,24 +364,24 @@ namespace App.Common
                     {
                         //Retrieve the reason why it was not successful
                         var reason = !string.IsNullOrEmpty(sendDocumentUploadStatusResponseData.Data.ErrorMessage) ? sendDocumentUploadStatusResponseData.Data.ErrorMessage : "Unknown reason";
-                        _logger.LogError($"Polling document upload status successful for id: {attempt}. But data submission did not succeed because: {reason}.");
+                        _logger.LogError($"Polling document upload status successful for id: {documentSubmissionId}. But data submission did not succeed because: {reason}.");
                         return new ApiResponseModel(HttpStatusCode.BadRequest, reason, false);
                     }
 
-                    _logger.LogInformation($"Polling document upload status successful for id: {attempt}. Data submission is complete.");
-                    return new ApiResponseModel(System.Net.HttpStatusCode.OK, null, true, attempt);
+                    _logger.LogInformation($"Polling document upload status successful for id: {documentSubmissionId}. Data submission is complete.");
+                    return new ApiResponseModel(System.Net.HttpStatusCode.OK, null, true, documentSubmissionId);
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError($"Polling document upload status for id: {attempt} has taken a failed try {i} of {5}: {ex.Message}");
+                    _logger.LogError($"Polling document upload status for id: {documentSubmissionId} has taken a failed try {i} of {5}: {ex.Message}");
                 }
             }
 
-            var message = $"Document upload status check for id: {attempt} has taken longer than expected. Check the admin portal to view the result.";
+            var message = $"Document upload status check for id: {documentSubmissionId} has taken longer than expected. Check the admin portal to view the result.";
             _logger.LogWarning(message);
             // Running out of tries yields Ambiguous with success false, so the caller files the
             // document as rejected, although it may still finish on the server.
-            return new ApiResponseModel(HttpStatusCode.Ambiguous, message, false, attempt);
+            return new ApiResponseModel(HttpStatusCode.Ambiguous, message, false, documentSubmissionId);
         }
 
         private async Task<ApiResponseModel> SendDocument(string postboxId, string filePath, string fileName, HttpClient baseHttpClient)
@@ -424,10 +420,10 @@ namespace App.Common
                 }
 
                 // Handle 200 response containing a null zero or null documentUploadStatusId 
-                var importDocumentProcessDataId = sendDocumentResponseData?.Data?.DocumentSubmissionId;
-                _logger.LogInformation($"Received to send document response for {filePath} with importDocumentProcessDataId {importDocumentProcessDataId}");
+                var documentSubmissionId = sendDocumentResponseData?.Data?.DocumentSubmissionId;
+                _logger.LogInformation($"Received to send document response for {filePath} with importDocumentProcessDataId {documentSubmissionId}");
 
-                if (!importDocumentProcessDataId.HasValue || importDocumentProcessDataId <= 0)
+                if (!documentSubmissionId.HasValue || documentSubmissionId <= 0)
                 {
                     _logger.LogError($"Failed response for {filePath} with Status Code {sendDocumentResponse.StatusCode} Content {sendDocumentResponseString}");
 
@@ -440,7 +436,7 @@ namespace App.Common
                 }
 
                 //Successful document submit response
-                return new(statusCode, StringTable.GetString155(), true, importDocumentProcessDataId);
+                return new(statusCode, StringTable.GetString155(), true, documentSubmissionId);
             }
             catch (Exception ex)
             {
@@ -499,7 +495,7 @@ namespace App.Common
             return newFullPath;
         }
 
-        private string MoveToOutput(string uploadFilePath, int? responseCode)
+        private string MoveToOutput(string uploadFilePath, int? documentSubmissionId)
         {
             var timestamp = DateTime.UtcNow.ToString(StringTable.GetString36());
             var directoryPath = Path.GetDirectoryName(uploadFilePath);
@@ -507,11 +503,11 @@ namespace App.Common
             var extension = Path.GetExtension(uploadFilePath);
             var output = directoryPath + StringTable.GetString45();
 
-            // The id is added only when present. For example, a responseCode of 42 gives
+            // The id is added only when present. For example, an id of 42 gives
             // ".uploadstatusid42" before the extension.
-            string documentSubmissionId = responseCode != null ? ".uploadstatusid" + responseCode.ToString() : "";
+            string uploadStatusIdSuffix = documentSubmissionId != null ? ".uploadstatusid" + documentSubmissionId.ToString() : "";
             var newFileName = fileNameNoExt + StringTable.GetString38() + timestamp 
-                + documentSubmissionId + extension;
+                + uploadStatusIdSuffix + extension;
 
             // Check if the directory already exists, if not create it
             if (!Directory.Exists(output))

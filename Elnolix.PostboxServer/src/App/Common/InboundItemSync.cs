@@ -24,13 +24,13 @@ namespace App.Common
 			}
 			_logger.LogDebug("Postboxserver starting to run..");
 			var currentStamp = GetLastCheckStamp();
-			var stamp1 = currentStamp.AddSeconds(1).ToString("o");
-			var stamp2 = DateTime.UtcNow.AddSeconds(1).ToString("o");
+			var modifiedDateLower = currentStamp.AddSeconds(1).ToString("o");
+			var modifiedDateUpper = DateTime.UtcNow.AddSeconds(1).ToString("o");
 			try
 			{
 				ApiResponseBase<InboundItemsResult> dataMain;
-				using (var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey))
-				using (var resMain = await _httpClient.GetAsync($"inbound/getitems?ModifiedDateLower={stamp1}&ModifiedDateUpper={stamp2}"))
+				using (var httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey))
+				using (var resMain = await httpClient.GetAsync($"inbound/getitems?ModifiedDateLower={modifiedDateLower}&ModifiedDateUpper={modifiedDateUpper}"))
 				{
 					resMain.ThrowIfUnauthorized();
 					var resContentMain = await resMain.Content.ReadAsStringAsync();
@@ -79,20 +79,20 @@ namespace App.Common
 					{
 						try
 						{
-							using var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
+							using var httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
 							var url = $"v1/inbound/downloaditem/{item.UniqueNumberReference}";
-							using var resP = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-							resP.ThrowIfUnauthorized();
-							if (!resP.IsSuccessStatusCode)
+							using var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+							response.ThrowIfUnauthorized();
+							if (!response.IsSuccessStatusCode)
 							{
-								var errorText = resP.StatusCode == HttpStatusCode.BadRequest ? await resP.Content.ReadAsStringAsync() : resP.ReasonPhrase;
+								var errorText = response.StatusCode == HttpStatusCode.BadRequest ? await response.Content.ReadAsStringAsync() : response.ReasonPhrase;
 								_logger.LogError($" Item {item.UniqueNumberReference} cannot be downloaded from API: {errorText}");
 								downloadFailed = true;
 							}
 							else
 							{
 								_logger.LogInformation($" Item {item.UniqueNumberReference} downloaded from API.");
-								using (var pdfStream = await resP.Content.ReadAsStreamAsync())
+								using (var pdfStream = await response.Content.ReadAsStreamAsync())
 								using (var outputFileStream = File.Open(pdfPath, FileMode.Create))
 									await pdfStream.CopyToAsync(outputFileStream);
 							}
@@ -117,12 +117,12 @@ namespace App.Common
 			}
 		}
 
-		private string GetLocationOutputFolder(string defaultDestinationFolder, IEnumerable<OrganizationLocation> locations, int? OrganizationLocationId)
+		private string GetLocationOutputFolder(string defaultDestinationFolder, IEnumerable<OrganizationLocation> locations, int? organizationLocationId)
 		{
 			string destinationFolder = defaultDestinationFolder;
-			if (locations.Count() > 1 && OrganizationLocationId.HasValue)
+			if (locations.Count() > 1 && organizationLocationId.HasValue)
 			{
-				var location = locations.FirstOrDefault(f => f.Id == OrganizationLocationId.Value);
+				var location = locations.FirstOrDefault(f => f.Id == organizationLocationId.Value);
 				if (location != null)
 				{
 					string locationName = location.Name;
@@ -169,12 +169,12 @@ namespace App.Common
 		private async Task<IEnumerable<OrganizationLocation>> GetLocations()
 		{
 			_logger.LogInformation("Loading organization locations.");
-			using var _httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
-			using var res = await _httpClient.GetAsync("v1/environment/getlocations");
+			using var httpClient = StorageHelpers.CreateHttpClient(_apiSettings.ApiUri, _apiSettings.ApiKey);
+			using var res = await httpClient.GetAsync("v1/environment/getlocations");
 			res.ThrowIfUnauthorized();
 			if (res.StatusCode != HttpStatusCode.OK)
 			{
-				_logger.LogInformation("Could not get lcoations.", new object[] { });
+				_logger.LogInformation("Could not get lcoations.");
 				return new List<OrganizationLocation>();
 			}
 			var resContent = await res.Content.ReadAsStringAsync();

@@ -152,20 +152,20 @@ public class PostItemSyncService : IPostItemSyncService
     {
         _logger.LogInformation("Processing item downloads");
         var counter = 0;
-        var sectionProcess = new List<Task>();
+        var downloadTasks = new List<Task>();
         try
         {
             while (counter < itemsToDownload.Count)
             {
                 // At most batchCount (2) downloads run at once; when full, finished tasks are
                 // cleared every 500 ms before starting the next.
-                if (sectionProcess.Count >= batchCount)
+                if (downloadTasks.Count >= batchCount)
                 {
                     await Task.Delay(500);
-                    sectionProcess.RemoveAll(x => x.IsCompleted);
+                    downloadTasks.RemoveAll(x => x.IsCompleted);
                     continue;
                 }
-                sectionProcess.Add(DownloadPostItemFileAsync(itemsToDownload[counter]));
+                downloadTasks.Add(DownloadPostItemFileAsync(itemsToDownload[counter]));
                 counter++;
             }
         }
@@ -177,7 +177,7 @@ public class PostItemSyncService : IPostItemSyncService
 
         // Awaited outside the try, so a faulted download surfaces here and reaches the outer
         // handler in DownloadAsync.
-        await Task.WhenAll(sectionProcess);
+        await Task.WhenAll(downloadTasks);
 
         return true;
     }

@@ -71,7 +71,7 @@ namespace Elnolix.PostboxServer
                     string? logFilePath = GetValidLogPath(hostContext.Configuration.GetValue<string>("Logging:LogFilePath"));
                     // Transient registrations: each resolution builds a new instance, so the
                     // worker's copies live as long as the worker.
-                    _ = services.AddTransient(options => { return new LogCleanerParams(logFilePath, logFilesRetentionPeriod); });
+                    _ = services.AddTransient(_ => new LogCleanerParams(logFilePath, logFilesRetentionPeriod));
                     _ = services.AddTransient<IPostboxWatcherService, PostboxWatcherService>();
                     _ = services.AddTransient<IDocumentUploader, DocumentUploader>();
                     _ = services.AddTransient<IInboundItemSync, InboundItemSync>();

@@ -50,7 +50,7 @@ namespace Elnolix.PostboxServer
             }
             // Started without awaiting so the daily download loop runs alongside the send and
             // receive polling.
-            ExecuteDownloadTaskAsync(stoppingToken);
+            StartDownloadTask(stoppingToken);
             // Each first pass runs at once instead of waiting out the five-second interval.
             if (!_lastSendRun.HasValue)
             {
@@ -91,7 +91,7 @@ namespace Elnolix.PostboxServer
             }
         }
 
-        private void ExecuteDownloadTaskAsync(CancellationToken stoppingToken)
+        private void StartDownloadTask(CancellationToken stoppingToken)
         {
             // StartNew with an async lambda returns the outer task, which finishes at the first
             // await; a failed download is therefore caught and logged in the loop, which goes on.
@@ -99,15 +99,15 @@ namespace Elnolix.PostboxServer
             {
                 // Starts at today's date, so the first download can happen on the first day once
                 // the run window is open.
-                DateTime _nextDownloadRun = DateTime.UtcNow.Date;
+                DateTime nextDownloadRun = DateTime.UtcNow.Date;
 
                 while (!stoppingToken.IsCancellationRequested)
                 {
-                    if (_nextDownloadRun <= DateTime.UtcNow.Date && _downloadProcessor.IsWithinRunWindow())
+                    if (nextDownloadRun <= DateTime.UtcNow.Date && _downloadProcessor.IsWithinRunWindow())
                     {
                         // The next date is set before the download runs, so a download that fails
                         // or runs long is still tried only once per UTC day.
-                        _nextDownloadRun = DateTime.UtcNow.AddDays(1).Date;
+                        nextDownloadRun = DateTime.UtcNow.AddDays(1).Date;
                         _logger.LogInformation("Starting download process");
                         try
                         {
