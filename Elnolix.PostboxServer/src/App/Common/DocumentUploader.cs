@@ -45,7 +45,7 @@ namespace App.Common
                 // Probes the status route with a fixed id. Only a 404 counts as failure, so any
                 // other status, including errors, counts as connected. An exception leaves the
                 // result unknown (null).
-                HttpResponseMessage validConnectionResponse = baseHttpClient.GetAsync($"{StringTable.GetString33()}/{12345}").ConfigureAwait(false).GetAwaiter().GetResult();
+                HttpResponseMessage validConnectionResponse = baseHttpClient.GetAsync($"{StringTable.GetString33()}/12345").ConfigureAwait(false).GetAwaiter().GetResult();
                 if (validConnectionResponse.StatusCode == HttpStatusCode.NotFound) return false; //404 can only occur if this is an invalid route i.e. an old version
                 return true;
             }
@@ -77,8 +77,7 @@ namespace App.Common
                 {
                     // Recalculate how many workers the user needs based on the time of day
                     // This is because the user can become unavailable during the day
-                    var maxParallelWorkers = await GetMaxParallelWorkers();
-                    var updatedMax = maxParallelWorkers;
+                    var updatedMax = await GetMaxParallelWorkers();
 
                     // The UTC hour parsed as an integer from 0 to 23, so the office-hours branch
                     // below applies only to hours 10 through 16 UTC.
@@ -250,7 +249,7 @@ namespace App.Common
                 _logger.LogError($"Failed to upload {Path.GetFileName(filePath)} due to API exception {ex.Message}, moved to {failedFilepath}");
 
                 // The text always reports 400, whatever actually failed.
-                var message = $"Failed to upload {filePath} with error : {400} and message : {ex.Message}";
+                var message = $"Failed to upload {filePath} with error : 400 and message : {ex.Message}";
                 throw new Exception(message);
             }
 
@@ -317,14 +316,14 @@ namespace App.Common
                 {
                     result = maximumDelay;
                 }
-                _logger.LogInformation($"Reattempting to poll document upload status in {result} milliseconds on try {i} of {5} in an attempt to find document upload status {documentSubmissionId}");
+                _logger.LogInformation($"Reattempting to poll document upload status in {result} milliseconds on try {i} of 5 in an attempt to find document upload status {documentSubmissionId}");
                 await Task.Delay(result);
 
                 try
                 {
                     var requestUrl = $"{StringTable.GetString33()}/{documentSubmissionId}";
 
-                    _logger.LogInformation($"Attempting try {i} of {5}: GET {requestUrl}");
+                    _logger.LogInformation($"Attempting try {i} of 5: GET {requestUrl}");
 
                     using HttpResponseMessage response = await baseHttpClient.GetAsync(requestUrl).ConfigureAwait(false);
                     string sendDocumentPollResponse = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -342,7 +341,7 @@ namespace App.Common
                         }
                         else
                         {
-                            _logger.LogWarning($"Polling document upload status {documentSubmissionId} failed due to failed {response.StatusCode}. Attempting again in try {i} of {5}");
+                            _logger.LogWarning($"Polling document upload status {documentSubmissionId} failed due to failed {response.StatusCode}. Attempting again in try {i} of 5");
                             continue;
                         }
                     }
@@ -369,11 +368,11 @@ namespace App.Common
                     }
 
                     _logger.LogInformation($"Polling document upload status successful for id: {documentSubmissionId}. Data submission is complete.");
-                    return new ApiResponseModel(System.Net.HttpStatusCode.OK, null, true, documentSubmissionId);
+                    return new ApiResponseModel(HttpStatusCode.OK, null, true, documentSubmissionId);
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError($"Polling document upload status for id: {documentSubmissionId} has taken a failed try {i} of {5}: {ex.Message}");
+                    _logger.LogError($"Polling document upload status for id: {documentSubmissionId} has taken a failed try {i} of 5: {ex.Message}");
                 }
             }
 
@@ -441,8 +440,7 @@ namespace App.Common
             catch (Exception ex)
             {
                 _logger.LogError($"Failed to upload {filePath} due to internal exception {ex.Message}");
-                var statusCode = HttpStatusCode.BadRequest;
-                return new(statusCode, $"Upload file failed with message: {ex.Message}", false);
+                return new(HttpStatusCode.BadRequest, $"Upload file failed with message: {ex.Message}", false);
             }
         }
 

@@ -95,7 +95,7 @@ public class PostItemSyncService : IPostItemSyncService
                         if (!response.IsSuccessStatusCode)
                         {
                             string errorMessages = sendItemsResult?.Messages != null ? string.Join(" ", sendItemsResult.Messages) : response.ReasonPhrase;
-                            _logger.LogError($"An Error Occurred: {string.Join(" ", [errorMessages])}.");
+                            _logger.LogError($"An Error Occurred: {errorMessages}.");
                             // Any other failure stops paging but still returns true, leaving items
                             // already gathered unprocessed for this page.
                             break;
@@ -219,7 +219,7 @@ public class PostItemSyncService : IPostItemSyncService
             if (!response.IsSuccessStatusCode || downloadItemResult?.StatusCode != 200)
             {
                 var errorMessages = downloadItemResult?.Messages != null ? string.Join(" ", downloadItemResult.Messages) : response.ReasonPhrase;
-                _logger.LogError($"Error downloading item: '{postItemOutputModel.UniqueNumberReference}'. Message: {string.Join(" ", [errorMessages])}.");
+                _logger.LogError($"Error downloading item: '{postItemOutputModel.UniqueNumberReference}'. Message: {errorMessages}.");
                 return false;
             }
 
