@@ -7,8 +7,8 @@ using Microsoft.Extensions.Hosting;
 namespace Elnolix.PostboxServer.Tests;
 
 /// <summary>
-/// Jobs 4 to 6 and the refused key, through the services that Program.CreateHostBuilder wires,
-/// against the Elnolix API stand-in on a free 127.0.0.1 port.
+/// Send, receive, the daily download and the refused key, through the services that
+/// Program.CreateHostBuilder wires, against the Elnolix API stand-in on a free 127.0.0.1 port.
 /// </summary>
 public class ApiJobTests : IAsyncLifetime
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace Elnolix.PostboxServer.Tests;
 
 /// <summary>
-/// Jobs 1 to 3 (the key gate, the file log, the log cleanup) and the daily download's run window,
+/// The key gate, the file log, the log cleanup and the daily download's run window,
 /// through the host that Main builds.
 /// </summary>
 public class StartAndLogTests : IDisposable
