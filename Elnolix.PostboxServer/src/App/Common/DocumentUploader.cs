@@ -514,7 +514,7 @@ namespace App.Common
                 {
                     Directory.CreateDirectory(output);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     throw new Exception(StringTable.GetString40());
                 }
@@ -525,7 +525,7 @@ namespace App.Common
             {
                 File.Move(uploadFilePath, output + StringTable.GetString39() + newFileName, true);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _logger.LogWarning($"Move failed due to existing file {uploadFilePath}");
             }
@@ -552,7 +552,7 @@ namespace App.Common
                 {
                     Directory.CreateDirectory(rejectedPath);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     throw new Exception(StringTable.GetString40());
                 }
@@ -564,7 +564,7 @@ namespace App.Common
                 // only logged.
                 File.Move(uploadFilePath, fullRejectedPath, true);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 _logger.LogWarning($"Move failed due to existing file {uploadFilePath} cannot be moved to {fullRejectedPath}");
             }
